@@ -1,0 +1,54 @@
+using System.Text.Json;
+using System.IO;
+using RaldaLio.Models;
+
+namespace RaldaLio.Services;
+
+public class ConfigService
+{
+    private readonly string _configPath;
+
+    public ConfigService()
+    {
+        // The config sits next to the executable, not in the per-user app-data folder.
+        _configPath = Path.Combine(
+            AppDomain.CurrentDomain.BaseDirectory,
+            "launcher-config.json"
+        );
+    }
+
+    /// <summary>
+    /// Throws for a missing, blank or null-deserializing file, so callers never get null.
+    /// </summary>
+    public async Task<LauncherConfig> LoadAsync()
+    {
+        if (!File.Exists(_configPath))
+        {
+            throw new FileNotFoundException(
+                "launcher-config.json wurde nicht gefunden.",
+                _configPath
+            );
+        }
+
+        var json = await File.ReadAllTextAsync(_configPath);
+
+        if (string.IsNullOrWhiteSpace(json))
+        {
+            throw new Exception("launcher-config.json ist leer.");
+        }
+
+        var options = new JsonSerializerOptions
+        {
+            PropertyNameCaseInsensitive = true
+        };
+
+        var config = JsonSerializer.Deserialize<LauncherConfig>(json, options);
+
+        if (config == null)
+        {
+            throw new Exception("launcher-config.json konnte nicht gelesen werden.");
+        }
+
+        return config;
+    }
+}
