@@ -28,9 +28,10 @@ public static class PlatformPaths
             );
         }
 
-        // Linux
+        // Linux: without Create, a missing ~/.local/share gives "" and a path relative to the
+        // working directory.
         return Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "RaldaLio"
         );
     }
