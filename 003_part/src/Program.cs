@@ -10,7 +10,7 @@ class Program
     static void Main(string[] args)
     {
         string logDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "RaldaLio",
             "Logs"
         );
@@ -22,6 +22,10 @@ class Program
         Log("==================================================", ref logPath);
         Log("Updater gestartet", ref logPath);
         Log("Args: " + string.Join(" ", args), ref logPath);
+
+        // Set once the backup is complete; only then can a failed update be rolled back.
+        string? rollbackBackupDir = null;
+        string? rollbackTargetDir = null;
 
         try
         {
@@ -76,6 +80,8 @@ class Program
             Log("Erstelle Backup...", ref logPath);
             CopyDirectory(targetDir, backupDir);
             Log("Backup abgeschlossen.", ref logPath);
+            rollbackBackupDir = backupDir;
+            rollbackTargetDir = targetDir;
 
             Log("Extrahiere Update...", ref logPath);
             ExtractZipSafe(zipPath, targetDir);
@@ -95,6 +101,12 @@ class Program
             try
             {
                 Log("Versuche Rollback...", ref logPath);
+
+                if (rollbackBackupDir != null && rollbackTargetDir != null)
+                {
+                    RestoreBackup(rollbackBackupDir, rollbackTargetDir);
+                    Log("Rollback abgeschlossen.", ref logPath);
+                }
             }
             catch (Exception rollbackEx)
             {
@@ -186,6 +198,26 @@ class Program
         }
     }
 
+    /// <summary>
+    /// Removes the files the failed update added, then copies the backup back. The "Logs" folder
+    /// was not backed up and is left as it is.
+    /// </summary>
+    static void RestoreBackup(string backupDir, string targetDir)
+    {
+        foreach (string file in Directory.GetFiles(targetDir, "*", SearchOption.AllDirectories))
+        {
+            string relative = Path.GetRelativePath(targetDir, file);
+
+            if (!relative.StartsWith($"Logs{Path.DirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase) &&
+                !File.Exists(Path.Combine(backupDir, relative)))
+            {
+                File.Delete(file);
+            }
+        }
+
+        CopyDirectory(backupDir, targetDir);
+    }
+
     static void ExtractZipSafe(string zipPath, string targetDir)
     {
         using var archive = ZipFile.OpenRead(zipPath);
@@ -268,7 +300,7 @@ class Program
         {
             // The path is built here again because no log path is passed to this method.
             string logDir = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
                 "RaldaLio",
                 "Logs"
             );

@@ -20,7 +20,7 @@ namespace RaldaLio.Services
         };
 
         private static readonly string LogDirectory = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "RaldaLio",
             "Logs");
 
@@ -264,7 +264,9 @@ namespace RaldaLio.Services
                     throw new Exception("Installationsordner konnte nicht ermittelt werden.");
                 }
 
-                var updaterSourcePath = Path.Combine(installDir, "GarneraUpdater.exe");
+                // The single-file updater has no ".exe" outside Windows.
+                var updaterFileName = OperatingSystem.IsWindows() ? "GarneraUpdater.exe" : "GarneraUpdater";
+                var updaterSourcePath = Path.Combine(installDir, updaterFileName);
 
                 Log("LauncherExePath: " + launcherExePath);
                 Log("InstallDir: " + installDir);
@@ -289,7 +291,7 @@ namespace RaldaLio.Services
 
                 Directory.CreateDirectory(tempUpdaterDir);
 
-                var tempUpdaterPath = Path.Combine(tempUpdaterDir, "GarneraUpdater.exe");
+                var tempUpdaterPath = Path.Combine(tempUpdaterDir, updaterFileName);
 
                 File.Copy(updaterSourcePath, tempUpdaterPath, true);
 
@@ -315,7 +317,8 @@ namespace RaldaLio.Services
                     Arguments = arguments,
                     WorkingDirectory = tempUpdaterDir,
                     UseShellExecute = true,
-                    Verb = "runas"
+                    // "runas" (elevation) exists only on Windows; elsewhere Process.Start throws on it.
+                    Verb = OperatingSystem.IsWindows() ? "runas" : string.Empty
                 };
 
                 Log("Process.Start wird ausgeführt.");
