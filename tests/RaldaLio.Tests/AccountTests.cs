@@ -13,7 +13,7 @@ public class AccountTests
         var window = await TestEnvironment.OpenLauncherAsync(server);
         await window.WaitForAsync("LblStatus", "Bitte einloggen.");
 
-        await window.LoginAsync("spieler", "geheim");
+        await window.LoginAsync();
 
         var settings = TestEnvironment.SavedSettings();
         Assert.Equal("spieler", settings.LastUsername);
@@ -52,7 +52,7 @@ public class AccountTests
         await using var server = await TestServer.StartAsync();
         var first = await TestEnvironment.OpenLauncherAsync(server);
         await first.WaitForAsync("LblStatus", "Bitte einloggen.");
-        await first.LoginAsync("spieler", "geheim");
+        await first.LoginAsync();
         first.Close();
         var stored = TestEnvironment.SavedSettings();
 
@@ -91,7 +91,7 @@ public class AccountTests
         await using var server = await TestServer.StartAsync();
         var window = await TestEnvironment.OpenLauncherAsync(server);
         await window.WaitForAsync("LblStatus", "Bitte einloggen.");
-        await window.LoginAsync("spieler", "geheim");
+        await window.LoginAsync();
 
         window.Click("BtnLogin");
 

@@ -1,4 +1,5 @@
 using Avalonia.Headless.XUnit;
+using RaldaLio.Avalonia;
 using RaldaLio.Models;
 using RaldaLio.Services;
 
@@ -6,15 +7,24 @@ namespace RaldaLio.Tests;
 
 public class PatchTests
 {
+    /// <summary>
+    /// Opens the launcher on an empty install folder, logs in and waits for the background check.
+    /// </summary>
+    private static async Task<MainWindow> LoggedInAsync(TestServer server, string installPath)
+    {
+        var window = await TestEnvironment.OpenLauncherAsync(server, new LauncherSettings { InstallPath = installPath });
+        await window.WaitForAsync("LblStatus", "Bitte einloggen.");
+        await window.LoginAsync();
+        await window.WaitForAsync("LblStatus", "4 Update-Datei(en) gefunden.");
+        return window;
+    }
+
     [AvaloniaFact]
     public async Task BackgroundCheckThenUpdate_DownloadsEveryFile()
     {
         await using var server = await TestServer.StartAsync();
         var installPath = TestEnvironment.NewFolder();
-        var window = await TestEnvironment.OpenLauncherAsync(server, new LauncherSettings { InstallPath = installPath });
-        await window.WaitForAsync("LblStatus", "Bitte einloggen.");
-        await window.LoginAsync("spieler", "geheim");
-        await window.WaitForAsync("LblStatus", "4 Update-Datei(en) gefunden.");
+        var window = await LoggedInAsync(server, installPath);
 
         window.Click("BtnUpdate");
 
@@ -52,10 +62,7 @@ public class PatchTests
     public async Task Update_WithExpiredToken_ClearsTheSession()
     {
         await using var server = await TestServer.StartAsync();
-        var window = await TestEnvironment.OpenLauncherAsync(server, new LauncherSettings { InstallPath = TestEnvironment.NewFolder() });
-        await window.WaitForAsync("LblStatus", "Bitte einloggen.");
-        await window.LoginAsync("spieler", "geheim");
-        await window.WaitForAsync("LblStatus", "4 Update-Datei(en) gefunden.");
+        var window = await LoggedInAsync(server, TestEnvironment.NewFolder());
         await server.RestartAsync();
 
         window.Click("BtnUpdate");
@@ -72,10 +79,7 @@ public class PatchTests
     {
         await using var server = await TestServer.StartAsync();
         var installPath = TestEnvironment.NewFolder();
-        var window = await TestEnvironment.OpenLauncherAsync(server, new LauncherSettings { InstallPath = installPath });
-        await window.WaitForAsync("LblStatus", "Bitte einloggen.");
-        await window.LoginAsync("spieler", "geheim");
-        await window.WaitForAsync("LblStatus", "4 Update-Datei(en) gefunden.");
+        var window = await LoggedInAsync(server, installPath);
         window.Click("BtnUpdate");
         await window.WaitForAsync("LblStatus", "Update abgeschlossen. Alles aktuell.");
 

@@ -100,10 +100,13 @@ public static class TestEnvironment
         }
     }
 
-    public static async Task LoginAsync(this Window window, string username, string password)
+    /// <summary>
+    /// Logs in as the active demo account.
+    /// </summary>
+    public static async Task LoginAsync(this Window window)
     {
-        window.Type("TxtUsername", username);
-        window.Type("TxtPassword", password);
+        window.Type("TxtUsername", "spieler");
+        window.Type("TxtPassword", "geheim");
         window.Click("BtnLogin");
         await window.WaitForAsync("LblAccountInfo", "Eingeloggt als: spieler | Rollen: player, tester");
     }
