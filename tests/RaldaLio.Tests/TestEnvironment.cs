@@ -131,9 +131,10 @@ public sealed class TestServer : IAsyncDisposable
         Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
         listener.Stop();
 
-        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "game-files"), "*", SearchOption.AllDirectories))
+        var shippedGameFiles = Path.Combine(AppContext.BaseDirectory, "game-files");
+        foreach (var file in Directory.GetFiles(shippedGameFiles, "*", SearchOption.AllDirectories))
         {
-            var target = Path.Combine(GameFiles, Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "game-files"), file));
+            var target = Path.Combine(GameFiles, Path.GetRelativePath(shippedGameFiles, file));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(file, target);
         }
