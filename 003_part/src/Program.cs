@@ -88,7 +88,8 @@ class Program
             Log("Update erfolgreich extrahiert.", ref logPath);
 
             Log("Starte Launcher neu...", ref logPath);
-            RestartLauncher(restartExe, targetDir);
+            if (!RestartLauncher(restartExe, targetDir))
+                Fail("Launcher zum Neustart nicht gefunden: " + restartExe);
             Log("Launcher wurde neu gestartet.", ref logPath);
 
             Log("Updater erfolgreich beendet.", ref logPath);
@@ -275,11 +276,11 @@ class Program
         }
     }
 
-    static void RestartLauncher(string restartExe, string targetDir)
+    static bool RestartLauncher(string restartExe, string targetDir)
     {
-        // If the executable is missing, this returns without starting anything.
+        // If the executable is missing, this returns false without starting anything.
         if (!File.Exists(restartExe))
-            return;
+            return false;
 
         var psi = new ProcessStartInfo
         {
@@ -289,6 +290,7 @@ class Program
         };
 
         Process.Start(psi);
+        return true;
     }
 
     /// <summary>
