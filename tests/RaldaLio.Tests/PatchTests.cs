@@ -34,6 +34,42 @@ public class PatchTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task FolderPickedDuringTheBackgroundCheck_IsCheckedItself()
+    {
+        await using var server = await TestServer.StartAsync();
+        server.ManifestGate = new TaskCompletionSource();
+        var window = await TestEnvironment.OpenLauncherAsync(server, new LauncherSettings { InstallPath = server.GameFiles });
+        await window.WaitForAsync("LblStatus", "Bitte einloggen.");
+        await window.LoginAsync();
+        await window.WaitForAsync("LblStatus", "Prüfe Updates im Hintergrund ...");
+        var newFolder = TestEnvironment.NewFolder();
+        TestEnvironment.PickFolderAs(newFolder);
+
+        window.Click("BtnInstallPath");
+        await window.WaitForAsync("TxtInstallPath", newFolder);
+        server.ManifestGate.SetResult();
+
+        await window.WaitForAsync("LblStatus", "4 Update-Datei(en) gefunden.");
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task PickingAFolderThatDoesNotExist_KeepsTheOldOne()
+    {
+        await using var server = await TestServer.StartAsync();
+        var installPath = TestEnvironment.NewFolder();
+        var window = await TestEnvironment.OpenLauncherAsync(server, new LauncherSettings { InstallPath = installPath });
+        await window.WaitForAsync("LblStatus", "Bitte einloggen.");
+        TestEnvironment.PickFolderAs(Path.Combine(installPath, "vertippt"));
+
+        window.Click("BtnInstallPath");
+        await Task.Delay(200);
+
+        Assert.Equal(installPath, window.Text("TxtInstallPath"));
+        window.Close();
+    }
+
     [Fact]
     public async Task CheckFiles_FindsMissingAndOutdatedFiles()
     {

@@ -1,11 +1,14 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Platform;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Microsoft.AspNetCore.Builder;
 using RaldaLio.Avalonia;
 using RaldaLio.Models;
@@ -68,6 +71,16 @@ public static class TestEnvironment
             File.ReadAllText(Path.Combine(PlatformPaths.AppDataDirectory, "settings.json")))!;
     }
 
+    /// <summary>
+    /// Lets the window's folder picker answer with the given folder, as the GTK picker does when
+    /// the user chooses one. Avalonia's reference assembly hides the locator's setter side.
+    /// </summary>
+    public static void PickFolderAs(string path)
+    {
+        dynamic locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null)!;
+        locator.Bind<IStorageProviderFactory>().ToConstant(FolderPicker.Create<IStorageProviderFactory>(path));
+    }
+
     public static string Text(this Window window, string name)
     {
         var control = window.FindControl<Control>(name);
@@ -124,6 +137,11 @@ public sealed class TestServer : IAsyncDisposable
     public string Url { get; }
     public string GameFiles { get; } = TestEnvironment.NewFolder();
 
+    /// <summary>
+    /// While set, manifest requests wait until it completes.
+    /// </summary>
+    public TaskCompletionSource? ManifestGate { get; set; }
+
     private TestServer(string[] extraArgs)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -142,6 +160,12 @@ public sealed class TestServer : IAsyncDisposable
 
         _args = ["--urls", Url, "--gameFiles", GameFiles, .. extraArgs];
         _app = global::StandInServer.Create(_args);
+        _app.Use(async (context, next) =>
+        {
+            if (context.Request.Path == "/api/launcher/manifest" && ManifestGate is { } gate)
+                await gate.Task;
+            await next();
+        });
     }
 
     public static async Task<TestServer> StartAsync(params string[] extraArgs)
@@ -177,4 +201,33 @@ public sealed class TestServer : IAsyncDisposable
     {
         await _app.DisposeAsync();
     }
+}
+
+/// <summary>
+/// The storage provider factory, provider and picked folder for the headless window, whose own
+/// provider picks nothing.
+/// </summary>
+public class FolderPicker : DispatchProxy
+{
+    private string _path = "";
+
+    public static T Create<T>(string path)
+    {
+        var proxy = Create<T, FolderPicker>();
+        ((FolderPicker)(object)proxy!)._path = path;
+        return proxy;
+    }
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+    {
+        "CreateProvider" => Create<IStorageProvider>(_path),
+        "get_CanPickFolder" => true,
+        "TryGetFolderFromPathAsync" => Task.FromResult<IStorageFolder?>(null),
+        // Avalonia's GTK picker fails this way for a typed path that does not exist.
+        "OpenFolderPickerAsync" => Directory.Exists(_path)
+            ? Task.FromResult<IReadOnlyList<IStorageFolder>>([Create<IStorageFolder>(_path)])
+            : Task.FromException<IReadOnlyList<IStorageFolder>>(new ArgumentException("Directory must exist")),
+        "get_Path" => new Uri(_path),
+        _ => throw new NotSupportedException(method.Name)
+    };
 }

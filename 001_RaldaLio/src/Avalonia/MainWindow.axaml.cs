@@ -29,6 +29,7 @@ public partial class MainWindow : Window
     private PatchManifestResponse? _currentManifest;
     private string _currentBearerToken = string.Empty;
     private PatchCheckResult? _lastPatchCheckResult;
+    private string? _lastPatchCheckInstallPath;
     private readonly SemaphoreSlim _patchStateSemaphore = new(1, 1);
     private bool _isPreloadingPatchState;
 
@@ -609,7 +610,17 @@ public partial class MainWindow : Window
             SuggestedStartLocation = suggestedStartFolder
         };
 
-        var folders = await topLevelObj.OpenFolderPickerAsync(options);
+        IReadOnlyList<IStorageFolder> folders;
+        try
+        {
+            folders = await topLevelObj.OpenFolderPickerAsync(options);
+        }
+        catch (ArgumentException)
+        {
+            // The GTK picker fails this way for a typed path that does not exist: as if cancelled.
+            return null;
+        }
+
         // Only one folder can be picked. A cancelled picker returns an empty list, which gives
         // null here.
         return folders.Count > 0 ? folders[0].Path.LocalPath : null;
@@ -686,7 +697,13 @@ public partial class MainWindow : Window
             finally
             {
                 _isPreloadingPatchState = false;
-                SafeUi(UpdateUiState);
+                SafeUi(() =>
+                {
+                    UpdateUiState();
+                    // A folder picked while this check ran was skipped; check it now.
+                    if (installPath != LauncherRuntimeState.InstallPath)
+                        StartBackgroundPatchCheck();
+                });
             }
         });
     }
@@ -694,8 +711,9 @@ public partial class MainWindow : Window
     /// <summary>
     /// Serialises manifest loading and file checking between the background check and the button
     /// handlers, so only one check runs at a time. Without forceRefresh, a cached manifest and
-    /// check result are reused as they are. With forceRefresh, both are dropped and the manifest is
-    /// fetched again with the current bearer token before the files are re-checked.
+    /// check result are reused as they are when they were made for the same folder. With
+    /// forceRefresh, both are dropped and the manifest is fetched again with the current bearer
+    /// token before the files are re-checked.
     /// </summary>
     private async Task EnsurePatchStateLoadedAsync(string installPath, bool forceRefresh)
     {
@@ -704,7 +722,7 @@ public partial class MainWindow : Window
         await _patchStateSemaphore.WaitAsync();
         try
         {
-            if (!forceRefresh && _currentManifest is not null && _lastPatchCheckResult is not null)
+            if (!forceRefresh && _currentManifest is not null && _lastPatchCheckResult is not null && _lastPatchCheckInstallPath == installPath)
                 return;
 
             if (forceRefresh)
@@ -717,6 +735,7 @@ public partial class MainWindow : Window
                 _currentManifest = await _patchService.LoadManifestAsync(_currentBearerToken);
 
             _lastPatchCheckResult = await _patchService.CheckFilesAsync(_currentManifest, installPath);
+            _lastPatchCheckInstallPath = installPath;
         }
         finally
         {
