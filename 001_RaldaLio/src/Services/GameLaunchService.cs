@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using RaldaLio.Models;
@@ -35,15 +36,17 @@ namespace RaldaLio.Services
                 FileName = exePath,
                 // WorkingDirectory ist der Ordner der Spieldatei.
                 WorkingDirectory = classicUoDir,
-                // Daten-Ordner explizit als UO-Pfad uebergeben.
-                Arguments = $"-uopath \"{installPath}\"",
                 UseShellExecute = false,
                 RedirectStandardOutput = false,
                 RedirectStandardError = false,
                 RedirectStandardInput = false
             };
 
-            var process = Process.Start(startInfo);
+            // Daten-Ordner explizit als UO-Pfad uebergeben, als eigenes Argument.
+            startInfo.ArgumentList.Add("-uopath");
+            startInfo.ArgumentList.Add(installPath);
+
+            using var process = Process.Start(startInfo);
             if (process == null)
             {
                 throw new InvalidOperationException("Der Spielprozess konnte nicht gestartet werden.");
@@ -71,9 +74,9 @@ namespace RaldaLio.Services
             var json = File.ReadAllText(settingsPath);
             var settings = JsonSerializer.Deserialize<Dictionary<string, object>>(json) ?? new Dictionary<string, object>();
 
-            // Launcher-Anmeldedaten direkt uebernehmen.
+            // Launcher-Anmeldedaten uebernehmen, das Passwort im ClassicUO-Format.
             settings["username"] = username ?? "";
-            settings["password"] = password ?? "";
+            settings["password"] = EncryptForClassicUo(password ?? "");
 
             // UO-Datenpfad aktuell halten.
             settings["ultimaonlinedirectory"] = uoDataPath;
@@ -90,6 +93,25 @@ namespace RaldaLio.Services
 
             var updatedJson = JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(settingsPath, updatedJson);
+        }
+
+        // ClassicUO-Konvention: "1-" + pro Zeichen charValue ^ machineNameValue im Hex.
+        private static string EncryptForClassicUo(string password)
+        {
+            var machine = Environment.MachineName;
+            if (string.IsNullOrEmpty(password) || string.IsNullOrEmpty(machine))
+            {
+                return string.Empty;
+            }
+
+            var result = new StringBuilder("1-");
+            var bytes = Encoding.ASCII.GetBytes(password);
+            for (var i = 0; i < bytes.Length; i++)
+            {
+                result.Append(((byte)(bytes[i] ^ machine[i % machine.Length])).ToString("X2"));
+            }
+
+            return result.ToString();
         }
     }
 }
