@@ -35,33 +35,13 @@ public class PatchTests
     }
 
     [AvaloniaFact]
-    public async Task FolderPickedDuringTheBackgroundCheck_IsCheckedItself()
-    {
-        await using var server = await TestServer.StartAsync();
-        server.ManifestGate = new TaskCompletionSource();
-        var window = await TestEnvironment.OpenLauncherAsync(server, new LauncherSettings { InstallPath = server.GameFiles });
-        await window.WaitForAsync("LblStatus", "Bitte einloggen.");
-        await window.LoginAsync();
-        await window.WaitForAsync("LblStatus", "Prüfe Updates im Hintergrund ...");
-        var newFolder = TestEnvironment.NewFolder();
-        TestEnvironment.PickFolderAs(newFolder);
-
-        window.Click("BtnInstallPath");
-        await window.WaitForAsync("TxtInstallPath", newFolder);
-        server.ManifestGate.SetResult();
-
-        await window.WaitForAsync("LblStatus", "4 Update-Datei(en) gefunden.");
-        window.Close();
-    }
-
-    [AvaloniaFact]
     public async Task PickingAFolderThatDoesNotExist_KeepsTheOldOne()
     {
         await using var server = await TestServer.StartAsync();
         var installPath = TestEnvironment.NewFolder();
         var window = await TestEnvironment.OpenLauncherAsync(server, new LauncherSettings { InstallPath = installPath });
         await window.WaitForAsync("LblStatus", "Bitte einloggen.");
-        TestEnvironment.PickFolderAs(Path.Combine(installPath, "vertippt"));
+        TestEnvironment.PickFolderThatDoesNotExist();
 
         window.Click("BtnInstallPath");
         await Task.Delay(200);

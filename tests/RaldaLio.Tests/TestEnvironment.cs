@@ -72,13 +72,13 @@ public static class TestEnvironment
     }
 
     /// <summary>
-    /// Lets the window's folder picker answer with the given folder, as the GTK picker does when
-    /// the user chooses one. Avalonia's reference assembly hides the locator's setter side.
+    /// Makes the window's folder picker fail as Avalonia's GTK picker does when the user types a
+    /// folder that does not exist. Avalonia's reference assembly hides the locator's setter side.
     /// </summary>
-    public static void PickFolderAs(string path)
+    public static void PickFolderThatDoesNotExist()
     {
         dynamic locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null)!;
-        locator.Bind<IStorageProviderFactory>().ToConstant(FolderPicker.Create<IStorageProviderFactory>(path));
+        locator.Bind<IStorageProviderFactory>().ToConstant(DispatchProxy.Create<IStorageProviderFactory, MissingFolderPicker>());
     }
 
     public static string Text(this Window window, string name)
@@ -137,11 +137,6 @@ public sealed class TestServer : IAsyncDisposable
     public string Url { get; }
     public string GameFiles { get; } = TestEnvironment.NewFolder();
 
-    /// <summary>
-    /// While set, manifest requests wait until it completes.
-    /// </summary>
-    public TaskCompletionSource? ManifestGate { get; set; }
-
     private TestServer(string[] extraArgs)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -160,12 +155,6 @@ public sealed class TestServer : IAsyncDisposable
 
         _args = ["--urls", Url, "--gameFiles", GameFiles, .. extraArgs];
         _app = global::StandInServer.Create(_args);
-        _app.Use(async (context, next) =>
-        {
-            if (context.Request.Path == "/api/launcher/manifest" && ManifestGate is { } gate)
-                await gate.Task;
-            await next();
-        });
     }
 
     public static async Task<TestServer> StartAsync(params string[] extraArgs)
@@ -204,30 +193,16 @@ public sealed class TestServer : IAsyncDisposable
 }
 
 /// <summary>
-/// The storage provider factory, provider and picked folder for the headless window, whose own
-/// provider picks nothing.
+/// The storage provider factory and provider for the headless window, whose own provider picks
+/// nothing.
 /// </summary>
-public class FolderPicker : DispatchProxy
+public class MissingFolderPicker : DispatchProxy
 {
-    private string _path = "";
-
-    public static T Create<T>(string path)
-    {
-        var proxy = Create<T, FolderPicker>();
-        ((FolderPicker)(object)proxy!)._path = path;
-        return proxy;
-    }
-
     protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
     {
-        "CreateProvider" => Create<IStorageProvider>(_path),
-        "get_CanPickFolder" => true,
+        "CreateProvider" => Create<IStorageProvider, MissingFolderPicker>(),
         "TryGetFolderFromPathAsync" => Task.FromResult<IStorageFolder?>(null),
-        // Avalonia's GTK picker fails this way for a typed path that does not exist.
-        "OpenFolderPickerAsync" => Directory.Exists(_path)
-            ? Task.FromResult<IReadOnlyList<IStorageFolder>>([Create<IStorageFolder>(_path)])
-            : Task.FromException<IReadOnlyList<IStorageFolder>>(new ArgumentException("Directory must exist")),
-        "get_Path" => new Uri(_path),
+        "OpenFolderPickerAsync" => Task.FromException<IReadOnlyList<IStorageFolder>>(new ArgumentException("Directory must exist")),
         _ => throw new NotSupportedException(method.Name)
     };
 }

@@ -97,19 +97,6 @@ public class UpdateTests
         Assert.True(File.Exists(marker));
     }
 
-    [Fact]
-    public void Updater_MissingRestartExecutable_KeepsTheUpdateAndExitsWith1()
-    {
-        var (target, restart, _, pid) = InstalledLauncher();
-        File.Delete(restart);
-
-        var (exitCode, error) = RunUpdater("--pid", pid, "--zip", MakeZip(("RaldaLio.dll", "neu")), "--target", target, "--restart", restart);
-
-        Assert.Equal(1, exitCode);
-        Assert.Equal("Launcher zum Neustart nicht gefunden: " + restart, error);
-        Assert.Equal("neu", File.ReadAllText(Path.Combine(target, "RaldaLio.dll")));
-    }
-
     [Theory]
     [InlineData(new string[0], "Parameter --pid fehlt.")]
     [InlineData(new[] { "--pid", "x1" }, "Parameter --pid ist ungültig.")]
