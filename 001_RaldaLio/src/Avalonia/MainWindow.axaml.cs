@@ -617,7 +617,8 @@ public partial class MainWindow : Window
         }
         catch (ArgumentException)
         {
-            // The GTK picker fails this way for a typed path that does not exist: as if cancelled.
+            // Avalonia's GTK picker throws this for a typed folder that does not exist; treated
+            // as cancelled.
             return null;
         }
 
