@@ -595,12 +595,11 @@ public partial class MainWindow : Window
 
     private async Task<string?> SelectFolderAsync(string title, string? initialDirectory)
     {
-        var topLevelObj = this.StorageProvider;
         IStorageFolder? suggestedStartFolder = null;
 
         if (!string.IsNullOrWhiteSpace(initialDirectory) && Directory.Exists(initialDirectory))
         {
-            suggestedStartFolder = await topLevelObj.TryGetFolderFromPathAsync(initialDirectory);
+            suggestedStartFolder = await StorageProvider.TryGetFolderFromPathAsync(initialDirectory);
         }
 
         var options = new FolderPickerOpenOptions
@@ -613,7 +612,7 @@ public partial class MainWindow : Window
         IReadOnlyList<IStorageFolder> folders;
         try
         {
-            folders = await topLevelObj.OpenFolderPickerAsync(options);
+            folders = await StorageProvider.OpenFolderPickerAsync(options);
         }
         catch (ArgumentException)
         {
