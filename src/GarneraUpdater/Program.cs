@@ -19,9 +19,9 @@ class Program
 
         string logPath = Path.Combine(logDir, "LauncherUpdate.log");
 
-        Log("==================================================", ref logPath);
-        Log("Updater gestartet", ref logPath);
-        Log("Args: " + string.Join(" ", args), ref logPath);
+        Log("==================================================", logPath);
+        Log("Updater gestartet", logPath);
+        Log("Args: " + string.Join(" ", args), logPath);
 
         // Set once the backup is complete; only then can a failed update be rolled back.
         string? rollbackBackupDir = null;
@@ -56,16 +56,16 @@ class Program
                 Fail("Parameter --restart fehlt.");
             }
 
-            Log($"PID: {pid}", ref logPath);
-            Log("ZIP: " + zipPath, ref logPath);
-            Log("TargetDir: " + targetDir, ref logPath);
-            Log("RestartExe: " + restartExe, ref logPath);
+            Log($"PID: {pid}", logPath);
+            Log("ZIP: " + zipPath, logPath);
+            Log("TargetDir: " + targetDir, logPath);
+            Log("RestartExe: " + restartExe, logPath);
 
             Directory.CreateDirectory(targetDir);
 
-            Log("Warte auf Launcher-Prozess...", ref logPath);
+            Log("Warte auf Launcher-Prozess...", logPath);
             WaitForProcessExit(pid);
-            Log("Launcher beendet.", ref logPath);
+            Log("Launcher beendet.", logPath);
 
             // The name is accurate to the second, so two runs within one second share a folder,
             // and the copy then overwrites earlier files.
@@ -77,42 +77,42 @@ class Program
 
             Directory.CreateDirectory(backupDir);
 
-            Log("Erstelle Backup...", ref logPath);
+            Log("Erstelle Backup...", logPath);
             CopyDirectory(targetDir, backupDir);
-            Log("Backup abgeschlossen.", ref logPath);
+            Log("Backup abgeschlossen.", logPath);
             rollbackBackupDir = backupDir;
             rollbackTargetDir = targetDir;
 
-            Log("Extrahiere Update...", ref logPath);
+            Log("Extrahiere Update...", logPath);
             ExtractZipSafe(zipPath, targetDir);
-            Log("Update erfolgreich extrahiert.", ref logPath);
+            Log("Update erfolgreich extrahiert.", logPath);
 
-            Log("Starte Launcher neu...", ref logPath);
+            Log("Starte Launcher neu...", logPath);
             if (!RestartLauncher(restartExe, targetDir))
                 Fail("Launcher zum Neustart nicht gefunden: " + restartExe);
-            Log("Launcher wurde neu gestartet.", ref logPath);
+            Log("Launcher wurde neu gestartet.", logPath);
 
-            Log("Updater erfolgreich beendet.", ref logPath);
+            Log("Updater erfolgreich beendet.", logPath);
         }
         catch (Exception ex)
         {
-            Log("KRITISCHER FEHLER:", ref logPath);
-            Log(ex.ToString(), ref logPath);
+            Log("KRITISCHER FEHLER:", logPath);
+            Log(ex.ToString(), logPath);
 
             try
             {
-                Log("Versuche Rollback...", ref logPath);
+                Log("Versuche Rollback...", logPath);
 
                 if (rollbackBackupDir != null && rollbackTargetDir != null)
                 {
                     RestoreBackup(rollbackBackupDir, rollbackTargetDir);
-                    Log("Rollback abgeschlossen.", ref logPath);
+                    Log("Rollback abgeschlossen.", logPath);
                 }
             }
             catch (Exception rollbackEx)
             {
-                Log("Rollback fehlgeschlagen:", ref logPath);
-                Log(rollbackEx.ToString(), ref logPath);
+                Log("Rollback fehlgeschlagen:", logPath);
+                Log(rollbackEx.ToString(), logPath);
             }
 
             Fail("Update fehlgeschlagen: " + ex.Message);
@@ -122,7 +122,7 @@ class Program
     /// <summary>
     /// Logging errors are swallowed so that a log that cannot be written never stops the update.
     /// </summary>
-    static void Log(string message, ref string logPath)
+    static void Log(string message, string logPath)
     {
         try
         {
