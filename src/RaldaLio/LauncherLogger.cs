@@ -1,5 +1,3 @@
-using RaldaLio;
-
 namespace RaldaLio;
 
 public static class LauncherLogger

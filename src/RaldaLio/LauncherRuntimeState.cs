@@ -1,5 +1,3 @@
-using RaldaLio;
-
 namespace RaldaLio;
 
 /// <summary>
