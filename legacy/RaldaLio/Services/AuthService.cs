@@ -51,9 +51,7 @@ namespace RaldaLio.Services
                 PropertyNameCaseInsensitive = true
             };
 
-            var result = JsonSerializer.Deserialize<LauncherLoginResponse>(responseBody, options);
-
-            return result;
+            return JsonSerializer.Deserialize<LauncherLoginResponse>(responseBody, options);
         }
     }
 }
